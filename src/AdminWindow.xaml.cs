@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Management.Automation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -80,6 +80,52 @@ namespace SetupBootstrapper
         }
     }
 
+    /// <summary>
+    /// Mirrors the native WINTRUST_DATA layout for a file check: no UI, no revocation check, file
+    /// choice, with pFile pointing at a marshalled copy of the file info.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct WINTRUST_DATA
+    {
+        public uint cbStruct;
+        public System.IntPtr pPolicyCallbackData;
+        public System.IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public System.IntPtr pFile;
+        public uint dwStateAction;
+        public System.IntPtr hWVTStateData;
+        public System.IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public System.IntPtr pSignatureSettings;
+        public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
+        {
+            cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+            pPolicyCallbackData = System.IntPtr.Zero;
+            pSIPClientData = System.IntPtr.Zero;
+            // WTD_UI_NONE, WTD_REVOKE_NONE, WTD_CHOICE_FILE
+            dwUIChoice = 2;
+            fdwRevocationChecks = 0;
+            dwUnionChoice = 1;
+            pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            dwStateAction = 0;
+            hWVTStateData = System.IntPtr.Zero;
+            pwszURLReference = System.IntPtr.Zero;
+            dwProvFlags = 0;
+            dwUIContext = 0;
+            pSignatureSettings = System.IntPtr.Zero;
+        }
+    }
+
+    enum AllocMethod
+    {
+        HGlobal,
+        CoTaskMem
+    }
+
 /// <summary>
 /// Owns one unmanaged block and frees it with the matching method, from Dispose or else from the
 /// finalizer.

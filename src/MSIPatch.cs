@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using WixToolset.Dtf;
-using WixToolset.Dtf.Compression;
-using WixToolset.Dtf.Compression.Zip;
 using WixToolset.Dtf.WindowsInstaller;
 using WixToolset.Dtf.WindowsInstaller.Package;
 using System.IO;
