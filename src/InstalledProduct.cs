@@ -38,17 +38,7 @@ namespace SetupBootstrapper
         /// <returns>true when it was removed</returns>
         public bool Uninstall(InstallUIOptions uiOptions, bool log)
         {
-            var externalUIHandler = new ExternalUIHandler(this.actionStartHandler);
-            if (uiOptions == InstallUIOptions.Silent)
-            {
-                Installer.SetInternalUI(InstallUIOptions.Silent);
-                Installer.SetExternalUI(externalUIHandler, MSIInstallation.ilm);
-            }
-            else
-            {
-                Installer.SetExternalUI(externalUIHandler, InstallLogModes.None);
-                Installer.SetInternalUI(InstallUIOptions.Full);
-            }
+            setUserInterface(uiOptions);
 
             try
             {

@@ -122,32 +122,6 @@ namespace SetupBootstrapper
                     request = setDefaultRequest();
                     break;
 
-                case Request.install:
-                    if (Installstate == State.Absent)
-                    {
-                        request = Request.install;
-                    }
-                    else if (Installstate == State.Newer)
-                    {
-                        request = Request.update;
-                    }
-                    else
-                    {
-                        request = setDefaultRequest();
-                    }
-                    break;
-
-                case Request.update:
-                    if (Installstate == State.Newer)
-                    {
-                        request = Request.update;
-                    }
-                    else
-                    {
-                        request = Request.ignore;
-                    }
-                    break;
-
                 // The program has no removal, so an uninstall leaves the content in place.
                 case Request.uninstall:
                     request = Request.ignore;

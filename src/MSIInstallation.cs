@@ -62,6 +62,25 @@ namespace SetupBootstrapper
         }
 
         /// <summary>
+        /// Silent: no installer UI, the messages go to actionStartHandler filtered by ilm.
+        /// Otherwise the full installer UI and no messages to the handler.
+        /// </summary>
+        protected void setUserInterface(InstallUIOptions uiOptions)
+        {
+            var externalUIHandler = new ExternalUIHandler(this.actionStartHandler);
+            if (uiOptions == InstallUIOptions.Silent)
+            {
+                Installer.SetInternalUI(InstallUIOptions.Silent);
+                Installer.SetExternalUI(externalUIHandler, ilm);
+            }
+            else
+            {
+                Installer.SetExternalUI(externalUIHandler, InstallLogModes.None);
+                Installer.SetInternalUI(InstallUIOptions.Full);
+            }
+        }
+
+        /// <summary>
         /// the external UI handler: ActionStart text goes to msiMessage, Progress text split on ' '
         /// goes to progressUpdate ("1: 0 2: 5000 3: 0 4: 1" gives [1] = "0", [3] = "5000", [7] = "1")
         /// </summary>

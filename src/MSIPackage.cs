@@ -145,23 +145,6 @@ namespace SetupBootstrapper
                     request = setDefaultRequest();
                     break;
 
-                // An absent package is installed, an older installed version is updated, and an
-                // installed same or newer version keeps its default request.
-                case Request.install:
-                    if (Installstate == State.Absent)
-                    {
-                        request = Request.install;
-                    }
-                    else if (Installstate == State.Newer)
-                    {
-                        request = Request.update;
-                    }
-                    else
-                    {
-                        request = setDefaultRequest();
-                    }
-                    break;
-
                 case Request.update:
                     if (Installstate == State.Newer)
                     {
@@ -225,30 +208,39 @@ namespace SetupBootstrapper
         #region installation
 
         /// <summary>
-        /// silent: no installer UI, messages to the external handler filtered by ilm;
-        /// otherwise the full installer UI and no messages to the handler
-        /// </summary>
-        private void setUserInterface()
-        {
-            var externalUIHandler = new ExternalUIHandler(this.actionStartHandler);
-            if (uiOptions == InstallUIOptions.Silent)
-            {
-                Installer.SetInternalUI(InstallUIOptions.Silent);
-                Installer.SetExternalUI(externalUIHandler, MSIInstallation.ilm);
-            }
-            else
-            {
-                Installer.SetExternalUI(externalUIHandler, InstallLogModes.None);
-                Installer.SetInternalUI(InstallUIOptions.Full);
-            }
-        }
-
-        /// <summary>
         /// the verbose log of this run goes to "Name_request.log" in the log folder
         /// </summary>
         private void enableLog(bool log)
         {
             if (installLog.Exist & log) Installer.EnableLog(InstallLogModes.Verbose, Path.Combine(installLog.Directory, (Name + "_" + request.ToString() + ".log")));
+        }
+
+        /// <summary>
+        /// Runs one installer call with this package's user interface and log. An
+        /// InstallerException goes to reportError and leaves the request failure.
+        /// </summary>
+        /// <param name="status">the status key sent before the call</param>
+        private bool runInstaller(string status, bool log, Action installerCall)
+        {
+            setUserInterface(uiOptions);
+            try
+            {
+                statusUpdate(status, Name);
+                enableLog(log);
+                request = Request.inProgress;
+                installerCall();
+
+                if (Installer.RebootInitiated || Installer.RebootRequired) request = Request.reboot;
+                else request = Request.done;
+                return true;
+            }
+            catch (InstallerException ex)
+            {
+                reportError(Name, "installation_failed", ex.Message, ex.ErrorCode);
+                Console.WriteLine(Name + " installation failed!\r\n" + ex.Message + "\r\nErrorcode: " + ex.ErrorCode.ToString());
+                request = Request.failure;
+                return false;
+            }
         }
 
         /// <summary>
@@ -263,31 +255,16 @@ namespace SetupBootstrapper
                 return false;
             }
 
-            setUserInterface();
-            try
+            string commandLine = "REBOOT=ReallySuppress";
+            if (alluser)
             {
-                statusUpdate(request == Request.update ? "progrUpdate" : "progrInstall", Name);
-                enableLog(log);
-                request = Request.inProgress;
-
-                string commandLine = "REBOOT=ReallySuppress";
-                if (alluser)
-                {
-                    commandLine += " ALLUSERS=1";
-                }
-                Installer.InstallProduct(file, commandLine);
-
-                if (Installer.RebootInitiated || Installer.RebootRequired) request = Request.reboot;
-                else request = Request.done;
-                installState = State.Same;
+                commandLine += " ALLUSERS=1";
             }
-            catch (InstallerException ex)
+            if (!runInstaller(request == Request.update ? "progrUpdate" : "progrInstall", log, () => Installer.InstallProduct(file, commandLine)))
             {
-                reportError(Name, "installation_failed", ex.Message, ex.ErrorCode);
-                Console.WriteLine(Name + " installation failed!\r\n" + ex.Message + "\r\nErrorcode: " + ex.ErrorCode.ToString());
-                request = Request.failure;
                 return false;
             }
+            installState = State.Same;
 
             // A patch reports through this package's listeners and stops the run when it fails.
             foreach (MSPPackage patch in Patches)
@@ -320,27 +297,13 @@ namespace SetupBootstrapper
         /// </summary>
         private bool uninstall(bool log)
         {
-            setUserInterface();
-            try
+            if (!runInstaller("progrUninstall", log, () => Installer.ConfigureProduct(Util.SurroundWith(productCode, "{", "}"), 0, InstallState.Absent, "REBOOT=ReallySuppress")))
             {
-                statusUpdate("progrUninstall", Name);
-                enableLog(log);
-                request = Request.inProgress;
-                Installer.ConfigureProduct(Util.SurroundWith(productCode, "{", "}"), 0, InstallState.Absent, "REBOOT=ReallySuppress");
-
-                if (Installer.RebootInitiated || Installer.RebootRequired) request = Request.reboot;
-                else request = Request.done;
-                installState = State.Absent;
-                statusUpdate("statDone", Name);
-                return true;
-            }
-            catch (InstallerException ex)
-            {
-                reportError(Name, "installation_failed", ex.Message, ex.ErrorCode);
-                Console.WriteLine(Name + " uninstallation failed!\r\n" + ex.Message + "\r\nErrorcode: " + ex.ErrorCode.ToString());
-                request = Request.failure;
                 return false;
             }
+            installState = State.Absent;
+            statusUpdate("statDone", Name);
+            return true;
         }
 
         /// <summary>
@@ -348,24 +311,12 @@ namespace SetupBootstrapper
         /// </summary>
         private bool adminInstall(bool log)
         {
-            setUserInterface();
-            try
+            if (!runInstaller("progrAdmin", log, () => Installer.InstallProduct(file, "ACTION=ADMIN TARGETDIR=\"" + AdminTargetPath + "\"")))
             {
-                statusUpdate("progrAdmin", Name);
-                enableLog(log);
-                request = Request.inProgress;
-                Installer.InstallProduct(file, "ACTION=ADMIN TARGETDIR=\"" + AdminTargetPath + "\"");
-                request = Request.done;
-                statusUpdate("statDone", Name);
-                return true;
-            }
-            catch (InstallerException ex)
-            {
-                reportError(Name, "installation_failed", ex.Message, ex.ErrorCode);
-                Console.WriteLine(Name + " administrative installation failed!\r\n" + ex.Message + "\r\nErrorcode: " + ex.ErrorCode.ToString());
-                request = Request.failure;
                 return false;
             }
+            statusUpdate("statDone", Name);
+            return true;
         }
 
         #endregion installation

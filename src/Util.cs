@@ -25,7 +25,7 @@ namespace SetupBootstrapper
         public static string ConvertPath(string path)
         {
             path = path.Trim('"');
-            if (path == "" || Path.IsPathRooted(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+            if (path == "" || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || Path.IsPathRooted(path))
             {
                 return path;
             }

@@ -75,3 +75,61 @@ namespace SetupBootstrapper.Tests
         }
     }
 }
+
+namespace SetupBootstrapper.Tests
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Patch files (.msp) made with libmsi: MsiPatchMetadata and the summary that names the target
+    /// product codes (Template) and the transforms (LastSavedBy).
+    /// </summary>
+    static class Msp
+    {
+        private const string Lib = "libmsi.so.0";
+        [DllImport(Lib)] static extern IntPtr libmsi_database_new(string path, uint flags, IntPtr persist, IntPtr error);
+        [DllImport(Lib)] static extern IntPtr libmsi_query_new(IntPtr database, string sql, IntPtr error);
+        [DllImport(Lib)] static extern bool libmsi_query_execute(IntPtr query, IntPtr record, IntPtr error);
+        [DllImport(Lib)] static extern IntPtr libmsi_record_new(uint count);
+        [DllImport(Lib)] static extern bool libmsi_record_set_string(IntPtr record, uint field, string value);
+        [DllImport(Lib)] static extern IntPtr libmsi_summary_info_new(IntPtr database, uint updateCount, IntPtr error);
+        [DllImport(Lib)] static extern bool libmsi_summary_info_set_string(IntPtr summaryInfo, int property, string value, IntPtr error);
+        [DllImport(Lib)] static extern bool libmsi_summary_info_persist(IntPtr summaryInfo, IntPtr error);
+        [DllImport(Lib)] static extern bool libmsi_database_commit(IntPtr database, IntPtr error);
+        [DllImport("libgobject-2.0.so.0")] static extern void g_object_unref(IntPtr obj);
+
+        static void Sql(IntPtr database, string sql, params string[] values)
+        {
+            IntPtr query = libmsi_query_new(database, sql, IntPtr.Zero);
+            IntPtr record = IntPtr.Zero;
+            if (values.Length > 0)
+            {
+                record = libmsi_record_new((uint)values.Length);
+                for (int i = 0; i < values.Length; i++) libmsi_record_set_string(record, (uint)i + 1, values[i]);
+            }
+            libmsi_query_execute(query, record, IntPtr.Zero);
+            if (record != IntPtr.Zero) g_object_unref(record);
+            g_object_unref(query);
+        }
+
+        /// <summary>
+        /// targets: "{CODE}"; transforms: "1_0_0To1_1_0;#1_0_0To1_1_0"; metadata: property, value, ...
+        /// </summary>
+        public static void Make(string file, string targets, string transforms, params string[] metadata)
+        {
+            IntPtr db = libmsi_database_new(file, 2 | 8, IntPtr.Zero, IntPtr.Zero); // CREATE | PATCH
+            Sql(db, "CREATE TABLE `MsiPatchMetadata` (`Company` CHAR(72), `Property` CHAR(72) NOT NULL, `Value` CHAR(0) NOT NULL PRIMARY KEY `Company`, `Property`)");
+            for (int i = 0; i < metadata.Length; i += 2) Sql(db, "INSERT INTO `MsiPatchMetadata` (`Property`, `Value`) VALUES (?, ?)", metadata[i], metadata[i + 1]);
+            IntPtr si = libmsi_summary_info_new(db, 10, IntPtr.Zero);
+            libmsi_summary_info_set_string(si, 2, "Patch", IntPtr.Zero);
+            libmsi_summary_info_set_string(si, 7, targets, IntPtr.Zero);
+            libmsi_summary_info_set_string(si, 8, transforms, IntPtr.Zero);
+            libmsi_summary_info_set_string(si, 9, Guid.NewGuid().ToString("B").ToUpperInvariant(), IntPtr.Zero);
+            libmsi_summary_info_persist(si, IntPtr.Zero);
+            g_object_unref(si);
+            libmsi_database_commit(db, IntPtr.Zero);
+            g_object_unref(db);
+        }
+    }
+}
