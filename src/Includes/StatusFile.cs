@@ -41,7 +41,8 @@ namespace SetupBootstrapper.Includes
         }
 
         /// <summary>
-        /// an error of a package
+        /// an error of a package; it is written at once, since a failed silent run may exit
+        /// (220) before WriteStatusFile
         /// </summary>
         public void AddError(string name, string code, string message)
         {
@@ -49,6 +50,7 @@ namespace SetupBootstrapper.Includes
                 new XAttribute("package", name ?? ""),
                 new XAttribute("code", code ?? ""),
                 new XAttribute("message", message ?? "")));
+            write("failed");
         }
 
         /// <summary>

@@ -192,14 +192,16 @@ namespace SetupBootstrapper.Tests
             setup.ReportError += (name, error, message, code) => true;
             Assert.True(status.Create());
             Assert.False(Install(setup));
-            status.WriteStatusFile();
 
+            // a silent run that exits on the error (220) leaves the file as AddError wrote it
             XElement root = XDocument.Load(path).Root;
             Assert.Equal("art-7", (string)root.Attribute("artifactId"));
             Assert.Equal("failed", (string)root.Attribute("result"));
             XElement entry = Assert.Single(root.Elements("Error"));
             Assert.Equal("Studio", (string)entry.Attribute("package"));
             Assert.Contains("/bin/false", (string)entry.Attribute("message"));
+            status.WriteStatusFile();
+            Assert.Equal("failed", (string)XDocument.Load(path).Root.Attribute("result"));
             Assert.True(Installed(Code(2)), "a true answer goes on with the next package");
             Assert.False(new StatusFile(Path.Combine(Dir, "a.msi", "status.xml"), "x").Create());
         }
