@@ -9,10 +9,8 @@ namespace WixToolset.Dtf.WindowsInstaller
     /// </summary>
     public enum InstallUIOptions
     {
-        NoChange = 0,
         Default = 1,
         Silent = 2,
-        Basic = 3,
         Reduced = 4,
         Full = 5,
     }
@@ -24,19 +22,11 @@ namespace WixToolset.Dtf.WindowsInstaller
     public enum InstallLogModes
     {
         None = 0,
-        FatalExit = 1 << 0,
         Error = 1 << 1,
         Warning = 1 << 2,
-        User = 1 << 3,
         Info = 1 << 4,
-        ResolveSource = 1 << 6,
-        OutOfDiskSpace = 1 << 7,
         ActionStart = 1 << 8,
-        ActionData = 1 << 9,
-        PropertyDump = 1 << 10,
-        CommonData = 1 << 11,
         Verbose = 1 << 12,
-        ExtraDebug = 1 << 13,
         Progress = 1 << 10,
     }
 
@@ -46,8 +36,6 @@ namespace WixToolset.Dtf.WindowsInstaller
     public enum InstallState
     {
         Absent = 2,
-        Local = 3,
-        Default = 5,
     }
 
     /// <summary>
@@ -56,10 +44,6 @@ namespace WixToolset.Dtf.WindowsInstaller
     public enum DatabaseOpenMode
     {
         ReadOnly = 0,
-        Transact = 1,
-        Direct = 2,
-        Create = 3,
-        CreateDirect = 4,
     }
 
     /// <summary>
@@ -67,15 +51,8 @@ namespace WixToolset.Dtf.WindowsInstaller
     /// </summary>
     public enum InstallMessage
     {
-        FatalExit = 0x00000000,
-        Error = 0x01000000,
-        Warning = 0x02000000,
-        User = 0x03000000,
-        Info = 0x04000000,
         ActionStart = 0x08000000,
-        ActionData = 0x09000000,
         Progress = 0x0A000000,
-        CommonData = 0x0B000000,
     }
 
     /// <summary>

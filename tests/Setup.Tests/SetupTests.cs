@@ -78,6 +78,21 @@ namespace SetupBootstrapper.Tests
         }
 
         [Fact]
+        public void LibraryManagerContentRunsLastWithTheBatchFileArguments()
+        {
+            string lm = Path.Combine(Dir, "Library Manager");
+            Directory.CreateDirectory(lm);
+            File.WriteAllText(Path.Combine(lm, "Lib.exe"), "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+            Run("chmod", "+x \"" + Path.Combine(lm, "Lib.exe") + "\"");
+            File.WriteAllText(Path.Combine(lm, "Lib.ini"), "ProductName=Cytador Library\nProductVersion=2.0\nProductCode={" + Code(9) + "}\nDefaultTargetPath=/srv/lib\n");
+            Pkg("a.msi", 1, "Cytador Studio");
+
+            Assert.True(Install(Scan()));
+            Assert.Equal(new[] { "Studio", "Library" }, order);
+            Assert.Equal(Dir + " -unattended -autoclose -supportold -copyto /srv/lib", File.ReadAllText(Path.Combine(lm, "args.txt")).Trim());
+        }
+
+        [Fact]
         public void UninstallRemovesGroupedAndUngroupedPackages()
         {
             Pkg("a.msi", 1, "Cytador Studio");
