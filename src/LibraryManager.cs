@@ -164,15 +164,26 @@ namespace SetupBootstrapper
         #region installation
 
         /// <summary>
-        /// starts the program as the install batch file does:
-        /// "installerDir" -unattended -autoclose -supportold -copyto "DefaultTargetPath"
+        /// a canceled Library Manager reports 1602 and does not start
         /// </summary>
-        private bool runProgram()
+        private bool canceled()
         {
             if (cancel)
             {
                 reportError(Name, "installation_failed", "The installation was canceled.", 1602);
                 request = Request.failure;
+            }
+            return cancel;
+        }
+
+        /// <summary>
+        /// starts the program as the install batch file does:
+        /// "installerDir" -unattended -autoclose -supportold -copyto "DefaultTargetPath"
+        /// </summary>
+        private bool runProgram()
+        {
+            if (canceled())
+            {
                 return false;
             }
 
@@ -224,10 +235,8 @@ namespace SetupBootstrapper
         /// </summary>
         private bool adminInstall()
         {
-            if (cancel)
+            if (canceled())
             {
-                reportError(Name, "installation_failed", "The installation was canceled.", 1602);
-                request = Request.failure;
                 return false;
             }
 

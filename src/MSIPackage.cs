@@ -37,7 +37,7 @@ namespace SetupBootstrapper
         /// </summary>
         protected override void getProperties()
         {
-            properties = readProperties();
+            properties = properties ?? readProperties();
             version = Util.GetVersionFromString(properties[MSIProperty.ProductVersion]);
         }
 
@@ -94,16 +94,17 @@ namespace SetupBootstrapper
 
         /// <summary>
         /// 0 for a runtime, 2 for a Ralleria product, 1 for any other package. The base
-        /// constructor calls this before getProperties, so then the Property table is read here.
+        /// constructor calls this before getProperties, so the Property table is read here and
+        /// getProperties keeps what was read.
         /// </summary>
         protected override int getInstallPrio()
         {
-            Dictionary<MSIProperty, string> values = properties ?? readProperties();
-            if (values[MSIProperty.ProductName].Contains("Runtime"))
+            properties = properties ?? readProperties();
+            if (properties[MSIProperty.ProductName].Contains("Runtime"))
             {
                 return 0;
             }
-            if (values[MSIProperty.Manufacturer].Contains("Ralleria"))
+            if (properties[MSIProperty.Manufacturer].Contains("Ralleria"))
             {
                 return 2;
             }
