@@ -20,7 +20,8 @@
 // platforms allowed. Package file is the file name of an *.msi, *.msp or Library Manager program;
 // removes lists product codes to uninstall first; defaultDisabled leaves the package unselected;
 // update installs the package only over an older installed version; disc is the volume label of
-// the Media the package is on (a package without disc is on the disc the setup runs from).
+// the Media the package is on (a package without disc is on the disc the setup runs from, which
+// is the first Media); a package missing from the drive is asked for on its disc.
 // An artifact info file has the same form; what it sets replaces the folder's values (attributes
 // one by one, Media by volume label, Group by name, Package by file).
 

@@ -118,7 +118,9 @@ namespace SetupBootstrapper
                     request = setDefaultRequest();
                     break;
 
+                // a checked box selects the package, also one the config disabled by default
                 case Request.setDefault:
+                    defaultDisabled = false;
                     request = setDefaultRequest();
                     break;
 

@@ -142,7 +142,9 @@ namespace SetupBootstrapper
                     request = setDefaultRequest();
                     break;
 
+                // a checked box selects the package, also one the config disabled by default
                 case Request.setDefault:
+                    defaultDisabled = false;
                     request = setDefaultRequest();
                     break;
 
@@ -183,8 +185,9 @@ namespace SetupBootstrapper
         {
             switch (request)
             {
+                // an installed product still gets its patches requested for update
                 case Request.already:
-                    break;
+                    return runPatches(alluser, log);
 
                 case Request.ignore:
                     request = Request.done;
@@ -267,7 +270,26 @@ namespace SetupBootstrapper
             }
             installState = State.Same;
 
-            // A patch reports through this package's listeners and stops the run when it fails.
+            if (!runPatches(alluser, log))
+            {
+                return false;
+            }
+
+            if (!runCopyFolders())
+            {
+                request = Request.failure;
+                return false;
+            }
+            statusUpdate("statDone", Name);
+            return true;
+        }
+
+        /// <summary>
+        /// Applies the patches requested for update. A patch reports through this package's
+        /// listeners and stops the run when it fails.
+        /// </summary>
+        private bool runPatches(bool alluser, bool log)
+        {
             foreach (MSPPackage patch in Patches)
             {
                 if (patch.Request == Request.update)
@@ -283,13 +305,6 @@ namespace SetupBootstrapper
                     }
                 }
             }
-
-            if (!runCopyFolders())
-            {
-                request = Request.failure;
-                return false;
-            }
-            statusUpdate("statDone", Name);
             return true;
         }
 

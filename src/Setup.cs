@@ -187,9 +187,14 @@ namespace SetupBootstrapper
                 string file = files[i];
                 string extension = Path.GetExtension(file).ToLowerInvariant();
                 PackageSettings settings = config.GetPackageSettings(Path.GetFileName(file));
+                Media media = settings != null ? config.GetMedia(settings.Disc) : null;
                 installLog.Write("scan: " + file);
 
-                if (extension == ".msi")
+                if (media != null && !(media.CheckDisk(file, settings.File) && File.Exists(file)))
+                {
+                    installLog.Write("scan: " + file + " of disc " + media.VolumeLabel + " is missing");
+                }
+                else if (extension == ".msi")
                 {
                     var package = new MSIPackage(file, uiOptions, installLog, settings != null ? settings.Removes : "");
                     if (settings != null && settings.Update)
@@ -245,7 +250,7 @@ namespace SetupBootstrapper
         }
 
         /// <summary>
-        /// the files of the packages, each kind sorted by name
+        /// the files of the packages, each kind sorted by name; the files on another disc last
         /// </summary>
         private List<string> packageFiles()
         {
@@ -254,32 +259,24 @@ namespace SetupBootstrapper
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            // Packages on another disc: the disc is asked for, and a file that is then there is taken.
-            foreach (PackageSettings settings in config.Packages)
-            {
-                Media media = config.GetMedia(settings.Disc);
-                string file = Path.Combine(baseDir, settings.File);
-                string extension = Path.GetExtension(file).ToLowerInvariant();
-                if (media == null || (extension != ".msi" && extension != ".msp") || files.Contains(file, StringComparer.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-                if (media.CheckDisk(file, settings.File) && File.Exists(file))
-                {
-                    files.Add(file);
-                }
-                else
-                {
-                    installLog.Write("scan: " + file + " of disc " + media.VolumeLabel + " is missing");
-                }
-            }
-
             string libraryManagerDir = Path.Combine(baseDir, "Library Manager");
             if (Directory.Exists(libraryManagerDir))
             {
                 files.AddRange(Directory.GetFiles(libraryManagerDir)
                     .Where(f => Path.GetExtension(f).Equals(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(Path.ChangeExtension(f, ".ini")))
                     .OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+            }
+
+            // Packages on another disc come last, so the packages of the disc in the drive are
+            // built before their disc is asked for.
+            foreach (PackageSettings settings in config.Packages)
+            {
+                string file = Path.Combine(baseDir, settings.File);
+                string extension = Path.GetExtension(file).ToLowerInvariant();
+                if (config.GetMedia(settings.Disc) != null && (extension == ".msi" || extension == ".msp") && !files.Contains(file, StringComparer.OrdinalIgnoreCase))
+                {
+                    files.Add(file);
+                }
             }
             return files;
         }
@@ -505,8 +502,9 @@ namespace SetupBootstrapper
                     return false;
                 }
 
+                // a package without disc is on the disc the setup runs from, the first Media
                 PackageSettings settings = config.GetPackageSettings(Path.GetFileName(package.PackageFile));
-                Media media = settings != null ? config.GetMedia(settings.Disc) : null;
+                Media media = String.IsNullOrEmpty(settings?.Disc) ? config.Media.FirstOrDefault() : config.GetMedia(settings.Disc);
                 if (media != null && !media.CheckDisk(package.PackageFile, package.Name))
                 {
                     installLog.Write("disc " + media.VolumeLabel + " for " + package.Name + " was not inserted");

@@ -104,6 +104,28 @@ namespace SetupBootstrapper.Tests
         }
 
         [Fact]
+        public void A_checked_box_selects_a_default_disabled_package_by_its_own_rules()
+        {
+            MSIPackage package = Package(Msi(Dir, "App.msi", A, "Cytador App", "1.0.0"));
+            MSIPackage update = Package(Msi(Dir, "Tool.msi", B, "Cytador Tool", "1.0.0", upgrade: "33333333-0000-0000-0000-000000000000"));
+            update.Update = true;
+            var group = new MSIGroup("Apps", "x64");
+            foreach (MSIPackage p in new[] { package, update })
+            {
+                p.SetRequest(Request.defaultDisable);
+                group.AddPackage(p);
+            }
+            Assert.Equal(Request.ignore, package.Request);
+
+            group.SetRequest(Request.setDefault);
+            Assert.Equal(Request.install, package.Request);
+            Assert.Equal(Request.ignore, update.Request);
+
+            package.SetRequest(Request.ignore);
+            Assert.Equal(Request.ignore, package.Request);
+        }
+
+        [Fact]
         public void A_platform_gets_its_package_of_a_pair_and_every_package_without_a_partner()
         {
             string x86 = Msi(Dir, "App.msi", A, "Cytador App", "1.0.0", arch: "x86");

@@ -11,7 +11,8 @@ namespace SetupBootstrapper.Tests
     {
         /// <summary>
         /// Every key that the code reads with GetString, and every status, error and message key
-        /// that Setup and the packages hand to the windows, is in Resources.resx.
+        /// that Setup and the packages hand to the windows, is in Resources.resx; Resources_jpn.resx
+        /// has the same keys.
         /// </summary>
         [Fact]
         public void EveryKeyTheCodeUsesIsInTheResx()
@@ -54,6 +55,11 @@ namespace SetupBootstrapper.Tests
 
             Assert.True(used.IsSupersetOf(new[] { "btn_Next", "progrUpdate", "statDone", "prerun_failed", "msg_source_missing" }));
             Assert.Empty(used.Except(keys));
+
+            // the Japanese set (language="jpn") has the same keys with the same placeholders
+            Dictionary<string, string> Placeholders(string file) => XDocument.Load(Path.Combine(src, "Resources", file)).Root.Elements("data")
+                .ToDictionary(d => (string)d.Attribute("name"), d => string.Join(",", Regex.Matches((string)d.Element("value"), @"\{\d+\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v)));
+            Assert.Equal(Placeholders("Resources.resx").OrderBy(p => p.Key), Placeholders("Resources_jpn.resx").OrderBy(p => p.Key));
         }
     }
 }

@@ -93,6 +93,44 @@ namespace SetupBootstrapper.Tests
         }
 
         [Fact]
+        public void APatchOfAnInstalledProductIsApplied()
+        {
+            Installer.InstallProduct(Pkg("studio.msi", 1, "Cytador Studio"), "");
+            string patch = Path.Combine(Dir, "studio_1_1.msp");
+            Msp.Make(patch, "{" + Code(1) + "}", "1_0_0To1_1_0;#1_0_0To1_1_0", "DisplayName", "Studio Patch 64bit", "TargetProductName", "Cytador Studio");
+            Assert.True(Install(Scan()));
+            Assert.Contains(patch, File.ReadAllText(Path.Combine(Products, "{" + Code(1) + "}.txt")));
+        }
+
+        [Fact]
+        public void EachDiscIsAskedForWhenItsPackageIsMissing()
+        {
+            // the installer folder is the drive; the other disc's files wait in disc1 or disc2
+            var discs = new Dictionary<string, string> { ["DISC1"] = Path.Combine(Dir, "disc1"), ["DISC2"] = Path.Combine(Dir, "disc2") };
+            foreach (string disc in discs.Values) Directory.CreateDirectory(disc);
+            Pkg("a.msi", 1, "Cytador Studio");
+            Msi(discs["DISC2"], "b.msi", Code(2), "Cytador Tool", "1.0.0", upgrade: "22222222-0000-0000-0000-000000000002");
+            SetupXml("<Media volumeLabel=\"DISC1\"/><Media volumeLabel=\"DISC2\"/><Package file=\"b.msi\" disc=\"DISC2\"/>");
+            var asked = new List<string>();
+            var setup = new Setup(Dir, new ConfigLoader(Dir, "", LogDir) { SilentMode = true }, false);
+            foreach (Media media in setup.Config.Media)
+            {
+                media.DiskChange += (label, name, drive, picture) =>
+                {
+                    asked.Add(label);
+                    foreach (string msi in Directory.GetFiles(Dir, "*.msi")) File.Move(msi, Path.Combine(discs.First(d => d.Key != label).Value, Path.GetFileName(msi)));
+                    foreach (string msi in Directory.GetFiles(discs[label])) File.Move(msi, Path.Combine(Dir, Path.GetFileName(msi)));
+                    return true;
+                };
+            }
+            setup.GetMsiPackages(null);
+            setup.SetPlatform("x64");
+            Assert.True(Install(setup));
+            Assert.Equal(new[] { "DISC2", "DISC1", "DISC2" }, asked);
+            Assert.True(Installed(Code(1)) && Installed(Code(2)));
+        }
+
+        [Fact]
         public void UninstallRemovesGroupedAndUngroupedPackages()
         {
             Pkg("a.msi", 1, "Cytador Studio");
