@@ -370,7 +370,7 @@ namespace SetupBootstrapper
             {
                 // Next stays disabled on this page until a valid network location has been
                 // entered.
-                if (string.IsNullOrEmpty(tb_NetworkLocation.Text))
+                if (string.IsNullOrEmpty(networkLocation))
                 {
                     btn_AdminNext.IsEnabled = false;
                 }
@@ -513,10 +513,11 @@ namespace SetupBootstrapper
         /// </summary>
         private void createExecuteList()
         {
-            // The group and the grid children are rebuilt every time the install page becomes
-            // visible, so selections changed on the previous page are picked up.
+            // The group and the grid children and rows are rebuilt every time the install page
+            // becomes visible, so selections changed on the previous page are picked up.
             packagesToExecute = new MSIGroup("adminInstallations", "all");
             gd_installationList.Children.Clear();
+            gd_installationList.RowDefinitions.Clear();
 
             int i = 0;
             foreach (AdminSelection select in selectionsToExecute)
@@ -801,7 +802,7 @@ namespace SetupBootstrapper
             if (destinationOffset < 0)
             {
                 destinationOffset = 0;
-                distance = target.VerticalOffset;
+                distance = -target.VerticalOffset;
             }
             if (destinationOffset > target.ScrollableHeight)
             {
@@ -895,7 +896,10 @@ namespace SetupBootstrapper
                   new Action(() =>
                   {
                       //update texts
-                      message = message.Substring(message.LastIndexOf(messageSplit) + 2);
+                      if (message.Contains(messageSplit))
+                      {
+                          message = message.Substring(message.LastIndexOf(messageSplit) + 2);
+                      }
                       // Angle brackets are replaced with spaces before the text is shown in the
                       // status column.
                       message = message.Replace('>', ' ');
@@ -967,17 +971,17 @@ namespace SetupBootstrapper
                           break;
 
                       case "2":
-                          if (!(messages[3] == "") && messages.Length > 5)
+                          if (messages.Length > 5 && !(messages[3] == ""))
                           {
                               // progress update was triggered
                               double increment = Convert.ToDouble(messages[3]);
 
-                              // Increments are summed until they reach minProgress. Only the
-                              // increment that crosses the threshold is then applied, and the sum
-                              // starts again from zero.
+                              // Increments are summed until they reach minProgress. The sum is
+                              // then applied, and starts again from zero.
                               progressInc += increment;
                               if (progressInc >= minProgress)
                               {
+                                  increment = progressInc;
                                   progressInc = 0.0;
 
                                   // This keeps the package bar at or below its maximum, because
@@ -999,7 +1003,7 @@ namespace SetupBootstrapper
 
                       case "8":
                           // set simple
-                          if (!(messages[3] == "") && messages.Length > 5)
+                          if (messages.Length > 5 && !(messages[3] == ""))
                           {
                               double newPbVal = Convert.ToDouble(messages[3]);
                               // Despite its name, this holds the difference between the new

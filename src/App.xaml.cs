@@ -91,7 +91,7 @@ namespace SetupBootstrapper
                     // again as an item of its own.
                     if (item == "--installerDir")
                     {
-                        if (Util.IsValidFilePath(e.Args[i + 1]))
+                        if (e.Args.Length > i + 1 && Util.IsValidFilePath(e.Args[i + 1]))
                         {
                             dir = e.Args[i + 1];
                         }
@@ -104,7 +104,7 @@ namespace SetupBootstrapper
                     }
                     else if (item == "--resultXML")
                     {
-                        string resultXMLpath = Util.ConvertPath(e.Args[i + 1]);
+                        string resultXMLpath = e.Args.Length > i + 1 ? Util.ConvertPath(e.Args[i + 1]) : "";
                         // The result XML path must also have an extension.
                         if (Util.IsValidFilePath(resultXMLpath) && Path.HasExtension(resultXMLpath))
                         {
@@ -117,7 +117,7 @@ namespace SetupBootstrapper
                     }
                     else if (item == "--artifactInfo")
                     {
-                        string artifactInfoPath = Util.ConvertPath(e.Args[i + 1]);
+                        string artifactInfoPath = e.Args.Length > i + 1 ? Util.ConvertPath(e.Args[i + 1]) : "";
                         if (Util.IsValidFilePath(artifactInfoPath))
                         {
                             // A valid path to a file that does not exist is ignored without an
@@ -134,7 +134,7 @@ namespace SetupBootstrapper
                     }
                     if (item == "--status-file")
                     {
-                        string statusFilePath = Util.ConvertPath(e.Args[i + 1]);
+                        string statusFilePath = e.Args.Length > i + 1 ? Util.ConvertPath(e.Args[i + 1]) : "";
                         if (Util.IsValidFilePath(statusFilePath))
                         {
                             statusFile = statusFilePath;
@@ -144,7 +144,7 @@ namespace SetupBootstrapper
                             Environment.Exit(175);
                         }
                     }
-                    if (item == "--artifact-id")
+                    if (item == "--artifact-id" && e.Args.Length > i + 1)
                     {
                         artifactID = e.Args[i + 1];
                     }
@@ -171,7 +171,7 @@ namespace SetupBootstrapper
             //start the program depending on command line arguments
             bool instanceOK = true;
             // The named mutex lets only one instance act; a second instance skips every branch
-            // below.
+            // below and shuts down.
             using (Mutex mtx = new Mutex(true, "Setup.exe", out instanceOK))
             {
                 if (instanceOK)
@@ -214,14 +214,14 @@ namespace SetupBootstrapper
                     {
                         RunApp app = new RunApp(dir, admin, artifactInfo);
                     }
-                    // Non-silent runs shut the WPF application down explicitly once their branch
-                    // returns.
-                    if (!silent)
+                }
+                // Non-silent runs and a second instance shut the WPF application down explicitly
+                // once their branch returns.
+                if (!silent || !instanceOK)
+                {
+                    if (App.Current != null)
                     {
-                        if (App.Current != null)
-                        {
-                            App.Current.Shutdown();
-                        }
+                        App.Current.Shutdown();
                     }
                 }
             }

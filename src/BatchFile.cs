@@ -79,12 +79,13 @@ namespace SetupBootstrapper
                 if (lm.Request == Request.done)
                 {
                     string lmStartFile = "\"" + Path.Combine(lm.AdminTargetPath, @"Library Manager", Path.GetFileName(lm.PackageFile)) + "\"";
-                    lmBatch += lmStartFile + " \"" + lm.AdminTargetPath + "\""
+                    // A separator before a closing quote would escape it, so the paths end without one.
+                    lmBatch += lmStartFile + " \"" + lm.AdminTargetPath.TrimEnd(Path.DirectorySeparatorChar) + "\""
                             + " -unattended -autoclose -supportold "
-                            + "-copyto \"" + lm.DefaultTargetPath + "\"" + "\r\n";
+                            + "-copyto \"" + lm.DefaultTargetPath.TrimEnd(Path.DirectorySeparatorChar) + "\"" + "\r\n";
                 }
             }
-            return lmBatch.TrimEnd(Path.DirectorySeparatorChar);
+            return lmBatch;
         }
 
         public bool Delete()

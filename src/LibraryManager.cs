@@ -194,7 +194,7 @@ namespace SetupBootstrapper
 
             // sourceDir is the "Library Manager" folder; its parent is the installer dir.
             string installerDir = Directory.GetParent(sourceDir).FullName;
-            string arguments = "\"" + installerDir + "\"" + " -unattended -autoclose -supportold " + "-copyto \"" + DefaultTargetPath + "\"";
+            string arguments = "\"" + installerDir + "\"" + " -unattended -autoclose -supportold " + "-copyto \"" + DefaultTargetPath.TrimEnd(Path.DirectorySeparatorChar) + "\"";
             installLog.Write(Name + ": " + file + " " + arguments);
 
             int exitCode;

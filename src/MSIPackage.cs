@@ -69,7 +69,7 @@ namespace SetupBootstrapper
         /// </summary>
         protected override string getPlatform()
         {
-            var summaryInfo = new SummaryInfo(file, false);
+            using var summaryInfo = new SummaryInfo(file, false);
             string templatePlatform = summaryInfo.Template.Split(';')[0];
             if (templatePlatform.Equals("Arm64", StringComparison.OrdinalIgnoreCase))
             {

@@ -48,7 +48,7 @@ namespace SetupBootstrapper {
                         // Extract the transform to a temp file
                     tempFile = Path.GetTempFileName();
                     patchPackage.ExtractTransform(transform, tempFile);
-                    var transformSummaryInfo = new SummaryInfo(tempFile, false);
+                    using var transformSummaryInfo = new SummaryInfo(tempFile, false);
 
                     if (isTransformValid(tempFile, msiPackage)) {
                         retVal.Add(transform);
@@ -74,7 +74,7 @@ namespace SetupBootstrapper {
         /// check fails.
         /// </summary>
         private bool isTransformValid(string transformFile, MSIPackage msiPackage) {
-            var transformSummaryInfo = new SummaryInfo(transformFile, false);
+            using var transformSummaryInfo = new SummaryInfo(transformFile, false);
             if (transformSummaryInfo == null) throw new ArgumentNullException("transformSummaryInfo");
             
             // RevisionNumber is read as up to three ';'-separated parts. The first part is a
@@ -206,13 +206,17 @@ namespace SetupBootstrapper {
             using (var database = new Database(file, DatabaseOpenMode.ReadOnly)) {
 
                 try {
+                    // A patch without the MsiPatchMetadata table has no metadata to list.
+                    IList list = new ArrayList();
+                    try {
 #pragma warning disable CS0618 // Typ oder Element ist veraltet
-                    IList list = database.ExecuteQuery("SELECT Property FROM MsiPatchMetadata", new Record(0));
+                        list = database.ExecuteQuery("SELECT Property FROM MsiPatchMetadata", new Record(0));
 #pragma warning restore CS0618 // Typ oder Element ist veraltet
+                    }
+                    catch (InstallerException) { }
                     // Every MSIProperty key is added, using "" when the patch metadata lacks it.
                     // This keeps later indexer reads such as DisplayName from throwing
-                    // KeyNotFoundException. If the metadata query itself fails, the catch leaves
-                    // the dictionary partly filled.
+                    // KeyNotFoundException.
                     foreach (MSIProperty direct in Enum.GetValues(typeof(MSIProperty))) {
                         string directValue = "";
                         if (list.Contains(direct.ToString())) {

@@ -115,13 +115,12 @@ namespace SetupBootstrapper
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 try {
-                    // A start failure is swallowed, so the launcher then exits without showing any
-                    // UI.
                     p.Start();
                 }
                 catch (Exception ex)
                 {
-
+                    // A start failure is shown before the launcher exits.
+                    MessageBox.Show(ex.Message);
                 }
             }
         }

@@ -122,9 +122,6 @@ namespace SetupBootstrapper
                 Console.Write(".");
             };
 
-            w.RunWorkerAsync();
-            // The completion handler is attached after RunWorkerAsync. It still fires because
-            // BackgroundWorker raises completion asynchronously, but its timing depends on that.
             w.RunWorkerCompleted += (sender, args) => {
                 if (platform == "x86" || platform == "x64"|| platform == "arm64") {
                     setup.SetPlatform(platform);
@@ -165,6 +162,7 @@ namespace SetupBootstrapper
                     setup.RunInstallationSequence(this.logVerbose);
                 }
             };
+            w.RunWorkerAsync();
         }
 
         void checkLaunchConditions(){
@@ -194,7 +192,8 @@ namespace SetupBootstrapper
 
         private void setup_installation_done(bool result) {
             Console.WriteLine("\nFinished Installation");
-            if (this.statusFile != null) {
+            // A failed run keeps the "failed" that Create and AddError wrote.
+            if (this.statusFile != null && result) {
                 this.statusFile.WriteStatusFile();
             }
             // The install log is disposed only when no log path was given.
@@ -222,17 +221,22 @@ namespace SetupBootstrapper
         }
         private bool setup_ReportError(string productName, string error, string message, int errorCode){
             
-            // This depends on a WPF Application.Current. Any setup-level error ends the process
-            // with code 220.
-            Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
-                        new ThreadStart(delegate {
+            // Any setup-level error finishes the run (status file, log) and ends the process with
+            // code 220, on the WPF UI thread or, without a WPF Application.Current, on this one.
+            ThreadStart report = new ThreadStart(delegate {
                             Console.WriteLine("\r\nError! occured in " + productName);
 
                             Console.WriteLine("errorcode: " + errorCode.ToString());
-                            Environment.Exit(220);
                         setup_installation_done(false);
+                            Environment.Exit(220);
                             return ;
-                        }));
+                        });
+            if (Application.Current != null) {
+                Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, report);
+            }
+            else {
+                report();
+            }
             return false;
         }
 
@@ -260,7 +264,7 @@ namespace SetupBootstrapper
 
 
                 case "2":
-                    if (messages[3] != "" && messages.Length > 5) {
+                    if (messages.Length > 5 && messages[3] != "") {
                         Console.Write(".");
                     }
                     break;

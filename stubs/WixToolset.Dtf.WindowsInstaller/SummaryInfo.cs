@@ -7,8 +7,12 @@ namespace WixToolset.Dtf.WindowsInstaller
     /// <summary>
     /// The summary information of an installer database, patch or transform.
     /// </summary>
-    public class SummaryInfo
+    public class SummaryInfo : IDisposable
     {
+        /// <summary>
+        /// the file opened by the path constructor, held until Dispose as Windows Installer does
+        /// </summary>
+        private IntPtr database;
         private string template;
         private string lastSavedBy;
         private string revisionNumber;
@@ -20,14 +24,15 @@ namespace WixToolset.Dtf.WindowsInstaller
         /// </summary>
         public SummaryInfo(string packagePath, bool enableWrite)
         {
-            IntPtr database = LibMsi.OpenDatabase(packagePath, LibMsi.FlagReadOnly);
+            database = LibMsi.OpenDatabase(packagePath, LibMsi.FlagReadOnly);
             try
             {
                 read(database);
             }
-            finally
+            catch
             {
-                LibMsi.g_object_unref(database);
+                Dispose();
+                throw;
             }
         }
 
@@ -67,6 +72,15 @@ namespace WixToolset.Dtf.WindowsInstaller
         public int CharacterCount
         {
             get { return characterCount; }
+        }
+
+        public void Dispose()
+        {
+            if (database != IntPtr.Zero)
+            {
+                LibMsi.g_object_unref(database);
+                database = IntPtr.Zero;
+            }
         }
 
         private void read(IntPtr database)

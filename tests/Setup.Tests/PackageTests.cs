@@ -101,6 +101,11 @@ namespace SetupBootstrapper.Tests
             Assert.Equal(Request.ignore, ignored.Request);
             Assert.True(ignored.RunInstallation(false, false));
             Assert.DoesNotContain(other, File.ReadAllText(product));
+
+            // a patch without MsiPatchMetadata is read with empty metadata
+            string bare = Path.Combine(Dir, "bare.msp");
+            Msp.Make(bare, "{" + A + "}", "1_0_0To1_1_0;#1_0_0To1_1_0");
+            Assert.Equal(Request.update, new MSPPackage(bare, InstallUIOptions.Silent, Log).Request);
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace SetupBootstrapper.Tests
             Directory.CreateDirectory(lm);
             File.WriteAllText(Path.Combine(lm, "Lib.exe"), "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
             Run("chmod", "+x \"" + Path.Combine(lm, "Lib.exe") + "\"");
-            File.WriteAllText(Path.Combine(lm, "Lib.ini"), "ProductName=Cytador Library\nProductVersion=2.0\nProductCode={" + Code(9) + "}\nDefaultTargetPath=/srv/lib\n");
+            File.WriteAllText(Path.Combine(lm, "Lib.ini"), "ProductName=Cytador Library\nProductVersion=2.0\nProductCode={" + Code(9) + "}\nDefaultTargetPath=/srv/lib/\n");
             Pkg("a.msi", 1, "Cytador Studio");
 
             Assert.True(Install(Scan()));
@@ -167,6 +167,9 @@ namespace SetupBootstrapper.Tests
         {
             Pkg("a.msi", 1, "Cytador Studio");
             Pkg("b.msi", 2, "Cytador Runtime", "x86");
+            Directory.CreateDirectory(Path.Combine(Dir, "Library Manager"));
+            File.WriteAllText(Path.Combine(Dir, "Library Manager", "Lib.exe"), "");
+            File.WriteAllText(Path.Combine(Dir, "Library Manager", "Lib.ini"), "ProductName=Cytador Library\nDefaultTargetPath=/srv/lib/\n");
             string net = Path.Combine(Dir, "net");
             var setup = new Setup(Dir, new ConfigLoader(Dir, "", LogDir), true);
             setup.GetMsiPackages(null);
@@ -178,6 +181,10 @@ namespace SetupBootstrapper.Tests
                 p.AdminTargetPath = Path.Combine(net, p.Name);
                 p.SetRequest(Request.adminInstall);
             }
+            LibraryManager lm = Assert.Single(setup.LibraryManagers);
+            group.AddLibraryManager(lm);
+            lm.AdminTargetPath = Path.Combine(net, "Library") + "/";
+            lm.SetRequest(Request.adminInstall);
             Assert.True(Wait(setup, () => setup.RunAdminInstallationSequence(group, net)));
 
             List<string> images = group.MsiPackages("all").Where(p => p.Request == Request.done)
@@ -190,6 +197,7 @@ namespace SetupBootstrapper.Tests
                 Assert.True(File.Exists(image), image);
                 Assert.Contains("msiexec /i \"" + image + "\" /qr", bat);
             }
+            Assert.Contains("\"" + Path.Combine(net, "Library") + "\" -unattended -autoclose -supportold -copyto \"/srv/lib\"\r\n", bat);
         }
 
         [Fact]

@@ -115,11 +115,12 @@ namespace SetupBootstrapper.Tests
 
         /// <summary>
         /// targets: "{CODE}"; transforms: "1_0_0To1_1_0;#1_0_0To1_1_0"; metadata: property, value, ...
+        /// (none: no MsiPatchMetadata table)
         /// </summary>
         public static void Make(string file, string targets, string transforms, params string[] metadata)
         {
             IntPtr db = libmsi_database_new(file, 2 | 8, IntPtr.Zero, IntPtr.Zero); // CREATE | PATCH
-            Sql(db, "CREATE TABLE `MsiPatchMetadata` (`Company` CHAR(72), `Property` CHAR(72) NOT NULL, `Value` CHAR(0) NOT NULL PRIMARY KEY `Company`, `Property`)");
+            if (metadata.Length > 0) Sql(db, "CREATE TABLE `MsiPatchMetadata` (`Company` CHAR(72), `Property` CHAR(72) NOT NULL, `Value` CHAR(0) NOT NULL PRIMARY KEY `Company`, `Property`)");
             for (int i = 0; i < metadata.Length; i += 2) Sql(db, "INSERT INTO `MsiPatchMetadata` (`Property`, `Value`) VALUES (?, ?)", metadata[i], metadata[i + 1]);
             IntPtr si = libmsi_summary_info_new(db, 10, IntPtr.Zero);
             libmsi_summary_info_set_string(si, 2, "Patch", IntPtr.Zero);
