@@ -736,7 +736,7 @@ namespace SetupBootstrapper
                   // The list is scrolled so the row of the running package sits 20 pixels below
                   // the top, moving at 120 pixels per second.
                   double offset = pb_currentProgress.TranslatePoint(new Point(0, 0), gd_installationList).Y;
-                  shiftScrollViever(sv_installationList, offset - 20, 120);
+                  shiftScrollViewer(sv_installationList, offset - 20, 120);
 
                   //set events
                   package.NewMsiMessage += package_NewMsiMessage;
@@ -793,7 +793,7 @@ namespace SetupBootstrapper
             return true;
         }
 
-        private void shiftScrollViever(ScrollViewer target, double distance, double speed = 40.0)
+        private void shiftScrollViewer(ScrollViewer target, double distance, double speed = 40.0)
         {
             double startOffset = target.VerticalOffset;
             double destinationOffset = target.VerticalOffset + distance;

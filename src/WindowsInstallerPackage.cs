@@ -384,7 +384,7 @@ namespace SetupBootstrapper
         }
 
         private ProductInstallation oldVersionToUpgrade;
-        bool alreayUpgraded = false;
+        bool alreadyUpgraded = false;
         private ProductInstallation productAlreadyUpgraded(ProductInstallation product)
         {
             ProductInstallation higherVersionInstalled = null;
@@ -408,7 +408,7 @@ namespace SetupBootstrapper
                                 // AlreadyUpgraded.
                                 alreadyInstalled = true;
                                 higherVersionInstalled = item;
-                                alreayUpgraded = true;
+                                alreadyUpgraded = true;
                             }
                             else if (item.ProductVersion < version)
                             {
@@ -478,7 +478,7 @@ namespace SetupBootstrapper
                 // Older means the package is older than what is installed.
                 if (regVersion > packVersion)
                 {
-                    if (alreayUpgraded)
+                    if (alreadyUpgraded)
                     {
                         return State.AlreadyUpgraded;
                     }
