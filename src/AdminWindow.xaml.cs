@@ -648,7 +648,7 @@ namespace SetupBootstrapper
 
             //install each msi
             setup.MsiStatusUpdate += package_MsiStatusUpdate;
-            setup.ReportIntallationProcess += setup_installation_done;
+            setup.ReportInstallationProcess += setup_installation_done;
             setup.RunAdminInstallationSequence(packagesToExecute, networkLocation);
         }
 
@@ -741,7 +741,7 @@ namespace SetupBootstrapper
                   //set events
                   package.NewMsiMessage += package_NewMsiMessage;
                   package.PackageStatusUpdate += package_MsiStatusUpdate;
-                  package.MsiProgessUpdate += package_MsiProgessUpdate;
+                  package.MsiProgressUpdate += package_MsiProgressUpdate;
                   package.ReportError += package_ReportError;
               }
           )
@@ -916,7 +916,7 @@ namespace SetupBootstrapper
         /// gets called every time a msi progress update was triggered
         /// </summary>
         /// <param name="messages"></param>
-        private void package_MsiProgessUpdate(string[] messages)
+        private void package_MsiProgressUpdate(string[] messages)
         {
             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
               new Action(() =>

@@ -20,7 +20,7 @@ namespace SetupBootstrapper
         /// <summary>
         /// the fields of a Progress message, split on ' '
         /// </summary>
-        public event msiProgress MsiProgessUpdate;
+        public event msiProgress MsiProgressUpdate;
         /// <summary>
         /// a failed installation: package name, error key, message and error code
         /// </summary>
@@ -53,7 +53,7 @@ namespace SetupBootstrapper
 
         protected void progressUpdate(string[] messages)
         {
-            MsiProgessUpdate?.Invoke(messages);
+            MsiProgressUpdate?.Invoke(messages);
         }
 
         protected void reportError(string name, string error, string message, int errorCode)

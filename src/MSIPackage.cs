@@ -296,7 +296,7 @@ namespace SetupBootstrapper
                 {
                     patch.PackageStatusUpdate += new msiStatus(statusUpdate);
                     patch.NewMsiMessage += new msiMessage(msiMessage);
-                    patch.MsiProgessUpdate += new msiProgress(progressUpdate);
+                    patch.MsiProgressUpdate += new msiProgress(progressUpdate);
                     patch.ReportError += new msiError(reportError);
                     if (!patch.RunInstallation(alluser, log))
                     {

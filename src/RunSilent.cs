@@ -158,7 +158,7 @@ namespace SetupBootstrapper
                 }
                 else{
                     Console.WriteLine("\nStart Installation");
-                    setup.ReportIntallationProcess += new installation_state(setup_installation_done);
+                    setup.ReportInstallationProcess += new installation_state(setup_installation_done);
                     setup.RunInstallationSequence(this.logVerbose);
                 }
             };
@@ -215,7 +215,7 @@ namespace SetupBootstrapper
 
             package.PackageStatusUpdate += package_MsiStatusUpdate;
             package.NewMsiMessage += package_NewMsiMessage;
-            package.MsiProgessUpdate += package_MsiProgessUpdate;
+            package.MsiProgressUpdate += package_MsiProgressUpdate;
             package.ReportError += new msiError(package_ReportError);
 
         }
@@ -252,7 +252,7 @@ namespace SetupBootstrapper
         void package_NewMsiMessage(string message) {
         }
 
-        void package_MsiProgessUpdate(string[] messages) {
+        void package_MsiProgressUpdate(string[] messages) {
             // messages[1] is the MSI progress message type. Type 0 with field 7 set to "1" ends
             // the line of dots, and type 2 adds one dot per progress tick.
             string mode = messages[1];

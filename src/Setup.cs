@@ -44,7 +44,7 @@ namespace SetupBootstrapper
         /// <summary>
         /// the end of a sequence: true when every package succeeded
         /// </summary>
-        public event installation_state ReportIntallationProcess;
+        public event installation_state ReportInstallationProcess;
         #endregion events
 
         /// <param name="baseDir">the installer folder</param>
@@ -414,7 +414,7 @@ namespace SetupBootstrapper
         }
 
         /// <summary>
-        /// Runs the packages of the selected platform in a BackgroundWorker; ReportIntallationProcess
+        /// Runs the packages of the selected platform in a BackgroundWorker; ReportInstallationProcess
         /// tells the result.
         /// </summary>
         /// <param name="verbose">write a verbose installer log of each package</param>
@@ -480,7 +480,7 @@ namespace SetupBootstrapper
                     result = (bool)args.Result;
                 }
                 installLog.Write("installation result: " + result);
-                ReportIntallationProcess?.Invoke(result);
+                ReportInstallationProcess?.Invoke(result);
             };
             worker.RunWorkerAsync();
         }

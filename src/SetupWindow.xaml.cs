@@ -328,7 +328,7 @@ namespace SetupBootstrapper
             }
 
             setup.MsiStatusUpdate += package_MsiStatusUpdate;
-            setup.ReportIntallationProcess += setup_installation_done;
+            setup.ReportInstallationProcess += setup_installation_done;
             setup.RunInstallationSequence(false);
         }
 
@@ -385,7 +385,7 @@ namespace SetupBootstrapper
 
                 package.NewMsiMessage += package_NewMsiMessage;
                 package.PackageStatusUpdate += package_MsiStatusUpdate;
-                package.MsiProgessUpdate += package_MsiProgessUpdate;
+                package.MsiProgressUpdate += package_MsiProgressUpdate;
                 package.ReportError += package_ReportError;
             }));
         }
@@ -469,7 +469,7 @@ namespace SetupBootstrapper
         /// msi progress messages: type 0 sets the tick total (and starts the package when
         /// field 4 is 1), 1 adds to it, 2 is a step and 8 an absolute value
         /// </summary>
-        private void package_MsiProgessUpdate(string[] messages)
+        private void package_MsiProgressUpdate(string[] messages)
         {
             Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
             {

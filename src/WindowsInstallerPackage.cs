@@ -697,7 +697,7 @@ namespace SetupBootstrapper
             {
                 product.PackageStatusUpdate += new msiStatus(statusUpdate);
                 product.NewMsiMessage += new msiMessage(msiMessage);
-                product.MsiProgessUpdate += new msiProgress(progressUpdate);
+                product.MsiProgressUpdate += new msiProgress(progressUpdate);
                 product.ReportError += new msiError(reportError);
                 uninstalled &= product.Uninstall(uiOptions, false);                
                 if (uninstalled == false)

@@ -56,7 +56,7 @@ namespace SetupBootstrapper.Tests
         {
             bool result = false;
             var done = new ManualResetEvent(false);
-            setup.ReportIntallationProcess += r => { result = r; done.Set(); };
+            setup.ReportInstallationProcess += r => { result = r; done.Set(); };
             start();
             Assert.True(done.WaitOne(60000), "the sequence did not end");
             return result;
