@@ -1006,9 +1006,7 @@ namespace SetupBootstrapper
                           if (messages.Length > 5 && !(messages[3] == ""))
                           {
                               double newPbVal = Convert.ToDouble(messages[3]);
-                              // Despite its name, this holds the difference between the new
-                              // absolute value and the current one, not the previous value.
-                              double oldPbVal = newPbVal - pb_currentProgress.Value;
+                              double pbValDifference = newPbVal - pb_currentProgress.Value;
 
                               if (pb_currentProgress.Maximum >= newPbVal)
                               {
@@ -1016,11 +1014,11 @@ namespace SetupBootstrapper
                               }
 
                               // also increment complete pb if previous value has not completed the task
-                              if (pb_Complete.Value + oldPbVal / completeProgressFactor < progressCount * progressIncStep)
+                              if (pb_Complete.Value + pbValDifference / completeProgressFactor < progressCount * progressIncStep)
                               {
-                                  if (pb_Complete.Value + oldPbVal / completeProgressFactor <= pb_Complete.Maximum)
+                                  if (pb_Complete.Value + pbValDifference / completeProgressFactor <= pb_Complete.Maximum)
                                   {
-                                      pb_Complete.Value += oldPbVal / completeProgressFactor;
+                                      pb_Complete.Value += pbValDifference / completeProgressFactor;
                                   }
                               }
                           }

@@ -577,29 +577,29 @@ namespace SetupBootstrapper
             {
                 // These placeholders are kept when no naming rule applies, and they are checked as
                 // relative file names.
-                string x86PlatformPackage = "platformdepending";
-                string x64PlatformPackage = "platformdepending2";
+                string partnerPackage = "platformdepending";
+                string otherPartnerPackage = "platformdepending2";
 
                 // Example: for x64 "C:\p\App_64bit.msi" the partner is looked for as
                 // "C:\p\App.msi" or "C:\p\App_32bit.msi". Replace acts on every occurrence in the
                 // full path.
                 if (Platform == "x64" && PackageFile.Contains("_64bit"))
                 {
-                    x86PlatformPackage = PackageFile.Replace("_64bit", "");
-                    x64PlatformPackage = PackageFile.Replace("_64bit", "_32bit");
+                    partnerPackage = PackageFile.Replace("_64bit", "");
+                    otherPartnerPackage = PackageFile.Replace("_64bit", "_32bit");
                 }
                 else if (Platform == "x86")
                 {
                     // For x86 "App.msi" the partner is "App_64bit.msi". For "App_32bit.msi" both
                     // "App_32bit_64bit.msi" and "App_64bit.msi" are checked.
-                    x86PlatformPackage = PackageFile.Replace(".msi", "_64bit.msi");
+                    partnerPackage = PackageFile.Replace(".msi", "_64bit.msi");
                     if (PackageFile.Contains("_32bit"))
                     {
-                        x64PlatformPackage = PackageFile.Replace("_32bit.msi", "_64bit.msi");
+                        otherPartnerPackage = PackageFile.Replace("_32bit.msi", "_64bit.msi");
                     }
                 }
 
-                if (File.Exists(x86PlatformPackage) || File.Exists(x64PlatformPackage))
+                if (File.Exists(partnerPackage) || File.Exists(otherPartnerPackage))
                 {
                     return true;
                 }
@@ -611,23 +611,23 @@ namespace SetupBootstrapper
         {
             get
             {
-                string x64PlatformPackage = "platformdepending";
-                string arm64PlatformPackage = "platformdepending2";
+                string partnerPackage = "platformdepending";
+                string otherPartnerPackage = "platformdepending2";
 
                 // arm64 packages look for the plain and _64bit names, and x64 packages for the
                 // _Arm64 and _Arm64EC names, all built from Util.RemovePlatformExtension.
                 if (Platform == "arm64")
                 {
-                    x64PlatformPackage = Util.RemovePlatformExtension(PackageFile);
-                    arm64PlatformPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_64bit.msi");
+                    partnerPackage = Util.RemovePlatformExtension(PackageFile);
+                    otherPartnerPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_64bit.msi");
                 }
                 else if (Platform == "x64")
                 {
-                    x64PlatformPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_Arm64.msi");
-                    arm64PlatformPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_Arm64EC.msi");
+                    partnerPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_Arm64.msi");
+                    otherPartnerPackage = Util.RemovePlatformExtension(PackageFile).Replace(".msi", "_Arm64EC.msi");
                 }
 
-                if (File.Exists(x64PlatformPackage) || File.Exists(arm64PlatformPackage))
+                if (File.Exists(partnerPackage) || File.Exists(otherPartnerPackage))
                 {
                     return true;
                 }
