@@ -898,7 +898,7 @@ namespace SetupBootstrapper
                       //update texts
                       if (message.Contains(messageSplit))
                       {
-                          message = message.Substring(message.LastIndexOf(messageSplit) + 2);
+                          message = message.Substring(message.LastIndexOf(messageSplit) + messageSplit.Length);
                       }
                       // Angle brackets are replaced with spaces before the text is shown in the
                       // status column.
