@@ -539,7 +539,7 @@ namespace SetupBootstrapper
                 ProgressBar pb = new ProgressBar();
                 // The CompressedGuid on both the bar and the warning text is the key
                 // setup_NextPackage uses to find this row.
-                if (select.Package as WindowsInstallerPackage is WindowsInstallerPackage package)
+                if (select.Package is WindowsInstallerPackage package)
                 {
                     pb.Uid = package.CompressedGuid;
                 }
@@ -554,7 +554,7 @@ namespace SetupBootstrapper
                 //create warn textblock
                 TextBlock warn = new TextBlock();
                 warn.Text =  rm.GetString("todoInstall");
-                if (select.Package as WindowsInstallerPackage is WindowsInstallerPackage installerPackage)
+                if (select.Package is WindowsInstallerPackage installerPackage)
                 {
                     warn.Uid = installerPackage.CompressedGuid;
                 }
@@ -641,8 +641,7 @@ namespace SetupBootstrapper
             {
                 if (ctrl is ProgressBar)
                 {
-                    ProgressBar pb = ctrl as ProgressBar;
-                    pb.Visibility = Visibility.Visible;
+                    ctrl.Visibility = Visibility.Visible;
                 }
             }
 
@@ -663,8 +662,7 @@ namespace SetupBootstrapper
             {
                 if (ctrl is ProgressBar)
                 {
-                    ProgressBar pb = ctrl as ProgressBar;
-                    pb.Visibility = Visibility.Hidden;
+                    ctrl.Visibility = Visibility.Hidden;
                 }
             }
             // Target paths are set even when no batch files are created.
@@ -712,9 +710,8 @@ namespace SetupBootstrapper
                   //get the current added progressbar
                   foreach (UIElement ctrl in gd_installationList.Children)
                   {
-                      if (ctrl is ProgressBar)
+                      if (ctrl is ProgressBar pb)
                       {
-                          ProgressBar pb = ctrl as ProgressBar;
                           // Bars and status texts are found through the CompressedGuid written
                           // into their Uid in createExecuteList. Rows for library managers carry
                           // no Uid and are never matched here.
@@ -723,9 +720,8 @@ namespace SetupBootstrapper
                               pb_currentProgress = pb;
                           }
                       }
-                      else if (ctrl is TextBlock)
+                      else if (ctrl is TextBlock tb)
                       {
-                          TextBlock tb = ctrl as TextBlock;
                           if (tb.Uid == package.CompressedGuid)
                           {
                               lb_currentStatus = tb;

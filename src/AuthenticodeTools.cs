@@ -22,8 +22,8 @@ namespace SetupBootstrapper
                 using (UnmanagedPointer wvtDataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
                 {
                     WINTRUST_DATA wdata = new WINTRUST_DATA(fileInfo);
-                    IntPtr pGuid = (IntPtr)guidPtr;
-                    IntPtr pData = (IntPtr)wvtDataPtr;
+                    IntPtr pGuid = guidPtr;
+                    IntPtr pData = wvtDataPtr;
                     Marshal.StructureToPtr(wintrust_action_generic_verify_v2, pGuid, true);
                     Marshal.StructureToPtr(wdata, pData, true);
                     result= WinVerifyTrust(IntPtr.Zero, pGuid, pData);

@@ -115,10 +115,8 @@ namespace SetupBootstrapper
 
         public int CompareTo(object obj)
         {
-            if (obj is WindowsInstallerPackage)
+            if (obj is WindowsInstallerPackage p2)
             {
-                var p2 = (WindowsInstallerPackage)obj;
-
                 if (InstallPrio < p2.InstallPrio) return -1;
                 if (InstallPrio > p2.InstallPrio) return 1;
             }

@@ -92,7 +92,7 @@ namespace SetupBootstrapper {
             // Only the upper 16 bits of CharacterCount hold the flags tested below. For example,
             // 0x00220000 >> 16 = 0x22, which sets bit 2 (product code) and bit 32
             // (major.minor.build).
-            int TransformValidationValue = (int)(TransformValidationFlags >> 16);
+            int TransformValidationValue = TransformValidationFlags >> 16;
 
             string productCode = msiPackage.Properties[MSIProperty.ProductCode];
             string upgradeCode = msiPackage.Properties[MSIProperty.UpgradeCode];
@@ -284,9 +284,7 @@ namespace SetupBootstrapper {
         }
 
         public int CompareTo(object obj) {
-            if (obj is MSPPackage) {
-                var p2 = (MSPPackage)obj;
-
+            if (obj is MSPPackage p2) {
                 if (InstallPrio < p2.InstallPrio) return -1;
                 if (InstallPrio > p2.InstallPrio) return 1;
 

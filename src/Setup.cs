@@ -450,13 +450,13 @@ namespace SetupBootstrapper
         {
             canceled = true;
             WindowsInstallerPackage package = runningPackage;
-            if (package is MSIPackage)
+            if (package is MSIPackage msiPackage)
             {
-                ((MSIPackage)package).Cancel();
+                msiPackage.Cancel();
             }
-            else if (package is LibraryManager)
+            else if (package is LibraryManager libraryManager)
             {
-                ((LibraryManager)package).Cancel();
+                libraryManager.Cancel();
             }
         }
 

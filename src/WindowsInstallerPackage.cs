@@ -282,11 +282,9 @@ namespace SetupBootstrapper
             {
                 case State.Absent:
                     bool isLibraryUpdate = false;
-                    MSIPackage p;
                     // An absent MSIPackage flagged as Update is not installed fresh.
-                    if (this is MSIPackage)
+                    if (this is MSIPackage p)
                     {
-                        p = this as MSIPackage;
                         isLibraryUpdate = p.Update;
                     }
 
