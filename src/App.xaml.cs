@@ -183,11 +183,11 @@ namespace SetupBootstrapper
                         // Lets console output reach the calling console. The return value is
                         // ignored, so nothing changes when there is no console.
                         AttachConsole(ATTACH_PARENT_PROCESS);
-                        RunSilent app = new RunSilent(dir, platform, uninstall, allUsers, test, artifactInfo, logDir, statusFile, artifactID);
+                        new RunSilent(dir, platform, uninstall, allUsers, test, artifactInfo, logDir, statusFile, artifactID);
                     }
                     else if (resultXML != "")
                     {
-                        RunSilent app = new RunSilent(dir, platform, resultXML);
+                        new RunSilent(dir, platform, resultXML);
                     }
                     else if (help)
                     {
@@ -212,7 +212,7 @@ namespace SetupBootstrapper
                     }
                     else
                     {
-                        RunApp app = new RunApp(dir, admin, artifactInfo);
+                        new RunApp(dir, admin, artifactInfo);
                     }
                 }
                 // Non-silent runs and a second instance shut the WPF application down explicitly
@@ -246,10 +246,9 @@ namespace SetupBootstrapper
             {
                 return null;
             }
-            var buffer = default(byte[]);
             using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resources))
             {
-                buffer = new byte[stream.Length];
+                byte[] buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, buffer.Length);
                 return System.Reflection.Assembly.Load(buffer);
             }

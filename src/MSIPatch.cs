@@ -176,10 +176,9 @@ namespace SetupBootstrapper {
                 {
                     try
                     {
-                        Version temp = new Version(v.Major, v.Minor, v.Build, 0);
-                        separatedVersions.Add(temp);
+                        separatedVersions.Add(new Version(v.Major, v.Minor, v.Build, 0));
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -225,7 +224,7 @@ namespace SetupBootstrapper {
                                 directValue = (string)database.ExecuteScalar("SELECT `Value` FROM `MsiPatchMetadata` WHERE `Property` = ?", new Record(direct.ToString()));
 #pragma warning restore CS0618 // Typ oder Element ist veraltet
                             }
-                            catch (Exception ex) {
+                            catch (Exception) {
 
                             }
                         }
@@ -239,7 +238,7 @@ namespace SetupBootstrapper {
                     // superseding, which keeps it requested even when no version matches.
                     if (attrib > 0) supersede = true;
                 }
-                catch(Exception ex) { }
+                catch(Exception) { }
             }
 
             properties[MSIProperty.ProductName] = properties[MSIProperty.TargetProductName];

@@ -77,7 +77,7 @@ namespace SetupBootstrapper
                 Environment.Exit(112);
             }
             try {
-                ContextCollector plw = new ContextCollector(setup, resultXMLPath, log);
+                new ContextCollector(setup, resultXMLPath, log);
                 log.Write("PackageListWriter created");
 
             }

@@ -426,8 +426,7 @@ namespace SetupBootstrapper
         private string getProductCode()
         {
             // Example: "{1234ABCD-...}" becomes "1234ABCD-...".
-            string returnproductCode = properties[MSIProperty.ProductCode].Replace("{", "");
-            return returnproductCode.Replace("}", "");
+            return properties[MSIProperty.ProductCode].Replace("{", "").Replace("}", "");
         }
         /// <summary>
         /// the name of the windowsInstallerPackage
